@@ -1,0 +1,10 @@
+namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
+{
+    /// <summary>
+    /// Has no members and carries no state or behaviour.
+    /// </summary>
+    internal class Td10ResponseException
+    {
+
+    }
+}
