@@ -5,10 +5,8 @@ using System.Reactive.Disposables;
 
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Attributes;
-using Brarovo.Front.Api.Attributes.JetBrains;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.UI;
-using Brarovo.Front.Api.Exceptions;
 
 using Td10ExternalRequestResponse;
 
@@ -78,19 +76,19 @@ namespace Brarovo.Front.Api.Td10Tester
                 switch (choose)
                 {
                     case 0:
-                        ex = new Td10ExternalRequest(EnumExternalCommand.SetTime);
+                        ex = new Td10ExternalRequest(EnumExternalCommand.SetDate);
                         break;
                     case 1:
-                        ex = new Td10ExternalRequest(EnumExternalCommand.AddPersons);
+                        ex = new Td10ExternalRequest(EnumExternalCommand.RefreshUsers);
                         break;
                     case 2:
-                        ex = new Td10ExternalRequest(EnumExternalCommand.RemovePersons);
+                        ex = new Td10ExternalRequest(EnumExternalCommand.RemoveAllUsers);
                         break;
                     case 3:
-                        ex = new Td10ExternalRequest(EnumExternalCommand.CheckReport);
+                        ex = new Td10ExternalRequest(EnumExternalCommand.ReadAllPunches);
                         break;
                     case 4:
-                        ex = new Td10ExternalRequest(EnumExternalCommand.DeleteReport);
+                        ex = new Td10ExternalRequest(EnumExternalCommand.RemoveAllPunches);
                         break;
                     case 5:
                         ex = new Td10ExternalRequest(EnumExternalCommand.ErrorCommand);

@@ -1,7 +1,4 @@
 using Newtonsoft.Json;
-using Brarovo.Front.Api.Data.Common;
-using Brarovo.Front.Api.Data.View;
-using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.TimeRecorderTd10Plugin.Dtos;
 using Brarovo.Front.Api.TimeRecorderTd10Plugin.ExternalOperationDtos;
 using Brarovo.Front.Api.TimeRecorderTd10Plugin.Properties;

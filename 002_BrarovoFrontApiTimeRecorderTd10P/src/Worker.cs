@@ -240,7 +240,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
             else
             {
                 PluginContext.Log.Info($"{nameof(Worker)}.{nameof(AddPunch)} :: " +
-                    $"{(uniqueId == 0 ? "Updated" : "Added")} punch for user '{name}' ('{cardId}'). State : {GetEnumMemberValue(state)}"
+                    $"{(uniqueId == 0 ? "Updated" : "Added")} punch for user '{name}' ('{cardId}'). State : {state.GetEnumMemberValue()}"
                     + (inDate.HasValue ? $" DateIn :{inDate}" : "")
                     + (outDate.HasValue ? $" DateOut :{outDate}" : ""));
             }
