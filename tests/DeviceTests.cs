@@ -46,7 +46,7 @@ namespace Td10Tests
 
                 Assert.False(worker.DeleteEmployee(404, "Nobody"));
 
-                Assert.Contains($"ERROR Time Recorder: Error Code :{(int)EnumErrorCodes.EmployeeNotFound}\nError message : {EnumErrorCodes.EmployeeNotFound.GetEnumMemberValue()}", terminal.Messages());
+                Assert.Contains($"ERROR Time Recorder: Error Code :{(int)EnumErrorCodes.EmployeeNotFound}\nError message : {EnumErrorCodes.EmployeeNotFound.GetEnumMemberValue()}", terminal.Output());
             }
         }
 

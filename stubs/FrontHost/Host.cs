@@ -17,7 +17,7 @@ namespace FrontHost
         {
             Directory.CreateDirectory(runDir);
             var users = Path.Combine(runDir, "users.json");
-            var baseDir = Path.GetDirectoryName(typeof(Host).Assembly.Location);
+            var baseDir = AppDomain.CurrentDomain.BaseDirectory;
             if (!File.Exists(users))
                 File.Copy(Path.Combine(baseDir, "users.json"), users);
             var main = new TerminalInfo(Guid.NewGuid(), "Main", null);

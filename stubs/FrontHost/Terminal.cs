@@ -72,7 +72,7 @@ namespace FrontHost
         private readonly Dictionary<(int, string, string), Func<object, string, int, Guid, object>> operations = new Dictionary<(int, string, string), Func<object, string, int, Guid, object>>();
         private readonly List<IFrontPlugin> plugins = new List<IFrontPlugin>();
         private readonly HashSet<Assembly> stopped = new HashSet<Assembly>();
-        private readonly List<string> messages = new List<string>();
+        private readonly List<string> output = new List<string>();
         private Terminal[] peers;
 
         public Terminal(TerminalInfo info, TerminalInfo[] all, string runDir, LineReader input)
@@ -139,10 +139,11 @@ namespace FrontHost
             callback((this, this));
         }
 
-        public string[] Messages()
+        /// <summary>What this terminal has shown so far.</summary>
+        public string[] Output()
         {
             lock (sync)
-                return messages.ToArray();
+                return output.ToArray();
         }
 
         public void Publish(string notificationName, string message)
@@ -172,6 +173,8 @@ namespace FrontHost
 
         private void Print(string text)
         {
+            lock (sync)
+                output.Add(text);
             Console.WriteLine($"[{Info.Name}] {text}");
         }
 
@@ -235,18 +238,11 @@ namespace FrontHost
             return JsonConvert.DeserializeObject<List<User>>(File.ReadAllText(Path.Combine(runDir, "users.json")));
         }
 
-        public void AddNotificationMessage(string message, string source, TimeSpan? timeout = null) => AddMessage("NOTIFY", message, source);
+        public void AddNotificationMessage(string message, string source, TimeSpan? timeout = null) => Print($"NOTIFY {source}: {message}");
 
-        public void AddWarningMessage(string message, string source, TimeSpan? timeout = null) => AddMessage("WARNING", message, source);
+        public void AddWarningMessage(string message, string source, TimeSpan? timeout = null) => Print($"WARNING {source}: {message}");
 
-        public void AddErrorMessage(string message, string source, TimeSpan? timeout = null) => AddMessage("ERROR", message, source);
-
-        private void AddMessage(string kind, string message, string source)
-        {
-            lock (sync)
-                messages.Add($"{kind} {source}: {message}");
-            Print($"{kind} {source}: {message}");
-        }
+        public void AddErrorMessage(string message, string source, TimeSpan? timeout = null) => Print($"ERROR {source}: {message}");
 
         public IObservable<string> GetExternalNotificationSubscription(string notificationName) => Notification(notificationName);
         #endregion
@@ -285,7 +281,7 @@ namespace FrontHost
         {
             Print($"{title} (choose by number, empty line to dismiss):");
             for (var i = 0; i < items.Count; i++)
-                Console.WriteLine($"  {i + 1}. {items[i]}");
+                Print($"  {i + 1}. {items[i]}");
             return int.TryParse(input.ReadLine(), out var chosen) && chosen >= 1 && chosen <= items.Count ? chosen - 1 : -1;
         }
 
@@ -295,9 +291,9 @@ namespace FrontHost
             return index < 0 ? default(T) : items[index];
         }
 
-        public void ShowOkPopup(string title, string text) => AddMessage("POPUP", text, title);
+        public void ShowOkPopup(string title, string text) => Print($"POPUP {title}: {text}");
 
-        public void ShowErrorPopup(string text) => AddMessage("ERROR POPUP", text, "");
+        public void ShowErrorPopup(string text) => Print($"ERROR POPUP: {text}");
         #endregion
 
         private sealed class Disposer : IDisposable
