@@ -170,6 +170,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                 };
                 Td10Timer.Elapsed += Td10Worker;
                 subscribtions.Push(Td10Timer);
+                subscribtions.Push(cloudClient.AddServiceFactory(new TimeRecorderCloudServiceFactory(ref worker, ref Td10Timer)));
 
                 //регистрация внешней операции для получения статуса open/close гк
                 subscribtions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>(this.GetType().Namespace, "FiscalState", FiscalStateNotify));
@@ -814,7 +815,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                 {
                     // The device is read before anything is added, so an INOUT punch can keep the
                     // IN time the device already had for the same id.
-                    externalPunches = new List<StampIndex>(punches);
+                    externalPunches = punches?.ToList();
                 }
 
                 PluginHelpers.Debug(PluginContext.Log, "GetPunchesFromBraratroWeb :: punches received and parsed.");

@@ -37,8 +37,16 @@ namespace FrontHost
 
         public Terminal[] Terminals { get; }
 
+        /// <summary>The host's cloud connection status, as it publishes it to every terminal.</summary>
+        public void SetCloudStatus(string status)
+        {
+            foreach (var terminal in Terminals)
+                terminal.Publish("CloudApiConnectionStatus", status);
+        }
+
         public void Start()
         {
+            SetCloudStatus("Alive");
             foreach (var terminal in Terminals)
                 terminal.LoadPlugins(PluginAssemblies);
         }

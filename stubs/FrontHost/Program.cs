@@ -4,6 +4,10 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using Brarovo.Front.Api.Attributes;
+using Brarovo.Front.Api.CloudApi.Client;
+using Brarovo.Front.Api.TimeRecorderTd10Plugin;
 using Td10Device;
 
 namespace FrontHost
@@ -15,6 +19,9 @@ namespace FrontHost
   press main|other N        press button N; a chooser is answered by number on the next line, an empty line dismisses it
   punch CARD [break]        a card punch at the device
   device                    show the device's clock, lock, employees and stamps
+  cloud alive|inactive      the host's cloud connection status (CloudApiConnectionStatus)
+  fiscal open|close         the fiscal register opens or closes the cash day (the main terminal's FiscalState)
+  cloudop LockDevice|UnlockDevice   the cloud calls the Time Recorder's cloud operation
   help, quit";
 
         public static int Main(string[] args)
@@ -53,7 +60,7 @@ namespace FrontHost
         {
             if (words.Length == 0)
                 return;
-            var terminal = words.Length > 1 ? (words[1] == "other" ? host.Other : host.Main) : null;
+            var terminal = words.Length > 1 && words[1] == "other" ? host.Other : host.Main;
             switch (words[0])
             {
                 case "menu":
@@ -73,6 +80,16 @@ namespace FrontHost
                         Console.WriteLine($"  employee {employee.CardId} {employee.Name}");
                     foreach (var stamp in device.Stamps)
                         Console.WriteLine($"  stamp {stamp.UniqueId} card {stamp.CardId} {stamp.State} in {stamp.In?.GetDateTime()} out {stamp.Out?.GetDateTime()}");
+                    break;
+                case "cloud":
+                    host.SetCloudStatus(words[1] == "alive" ? "Alive" : "Inactive");
+                    break;
+                case "fiscal":
+                    var plugin = typeof(TimeRecorderTd10);
+                    Console.WriteLine($"fiscal: {host.Main.Invoke(plugin.GetCustomAttribute<PluginLicenseModuleIdAttribute>().ModuleId, plugin.Namespace, "FiscalState", $"{{\"type\":\"{words[1]}\"}}", "FiscalRegister", 0, host.Main.Info.Id)}");
+                    break;
+                case "cloudop":
+                    CloudApiClient.CallOperation(words[1]);
                     break;
                 default:
                     Console.WriteLine(Help);

@@ -4,11 +4,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Attributes;
+using Brarovo.Front.Api.CloudApi.Client;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.UI;
@@ -82,6 +84,7 @@ namespace FrontHost
             this.runDir = runDir;
             this.input = input;
             LogPath = Path.Combine(Directory.CreateDirectory(Path.Combine(runDir, info.Name)).FullName, "host.log");
+            CloudApiClient.DataFile = Path.Combine(runDir, "cloud.json");
         }
 
         public TerminalInfo Info { get; }
@@ -195,7 +198,7 @@ namespace FrontHost
 
         private IDisposable Remover(Action remove)
         {
-            return new Disposer(() => { lock (sync) remove(); });
+            return Disposable.Create(() => { lock (sync) remove(); });
         }
 
         #region IOperationService
@@ -295,17 +298,5 @@ namespace FrontHost
 
         public void ShowErrorPopup(string text) => Print($"ERROR POPUP: {text}");
         #endregion
-
-        private sealed class Disposer : IDisposable
-        {
-            private readonly Action action;
-
-            public Disposer(Action action)
-            {
-                this.action = action;
-            }
-
-            public void Dispose() => action();
-        }
     }
 }

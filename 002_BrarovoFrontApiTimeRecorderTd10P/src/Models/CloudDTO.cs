@@ -1,7 +1,7 @@
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.CloudApi.Client;
 using System;
-using System.Threading;
+using System.Timers;
 using Brarovo.Front.Api.TimeRecorderTd10Plugin.Models;
 using System.Security.Policy;
 
@@ -29,9 +29,9 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin.Models
             PluginContext.Log.Info("LockDevice :: Called.");
             // The timer is stopped before the worker is locked, so no new poll tick starts against
             // a device that is being locked.
-            td10Timer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            td10Timer.Stop();
             worker.Lock();
-            PluginContext.Log.Info("UnlockDevice :: Timer started. Operation finished.");
+            PluginContext.Log.Info("LockDevice :: Timer stopped. Operation finished.");
         }
 
         [CloudOperation]
@@ -40,8 +40,8 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin.Models
             PluginContext.Log.Info("UnlockDevice :: Called.");
             worker.Unlock();
             // Polling resumes only after the worker is unlocked, so the first tick finds it
-            // usable. Due time and period both come from the same setting.
-            td10Timer.Change(TimeSpan.FromSeconds(Properties.Settings.Default.Td10RequestTimeoutSec), TimeSpan.FromSeconds(Properties.Settings.Default.Td10RequestTimeoutSec));
+            // usable, at the interval the plugin set from Td10RequestTimeoutSec.
+            td10Timer.Start();
             PluginContext.Log.Info("UnlockDevice :: Timer started. Operation finished.");
         }
     }

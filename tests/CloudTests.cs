@@ -1,0 +1,144 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Brarovo.Front.Api.CloudApi.Client;
+using Brarovo.Front.Api.TimeRecorderTd10Plugin.Dtos;
+using FrontHost;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Td10Tests
+{
+    public class CloudTests
+    {
+        private const string ReadPunches = "4";
+
+        private static string[] CloudTurnouts(TestEnvironment env)
+        {
+            var file = Path.Combine(env.RunDir, "cloud.json");
+            return File.Exists(file) ? JArray.Parse(File.ReadAllText(file)).Select(t => $"{t["id"]} {t["card_id"]} {(EnumStampIndexState)(int)t["state"]}").ToArray() : new string[0];
+        }
+
+        private static string OldPunchesFile(Host host)
+        {
+            return Path.Combine(Path.GetDirectoryName(host.Main.LogPath), "Brarovo.Front.Api.TimeRecorderTd10Plugin", "data", "olddata.json");
+        }
+
+        private static void PressTimeRecorder(Host host)
+        {
+            host.Main.PressButton(Array.IndexOf(host.Main.Buttons(), "Time Recorder"));
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(15))
+                Thread.Sleep(20);
+            Assert.True(condition());
+        }
+
+        private static void Punches(TestEnvironment env)
+        {
+            Assert.Equal(EnumErrorCodes.Success, env.Device.Punch(101));
+            Assert.Equal(EnumErrorCodes.Success, env.Device.Punch(102));
+            Assert.Equal(EnumErrorCodes.Success, env.Device.Punch(101));
+            Assert.Equal(EnumErrorCodes.Success, env.Device.Punch(103));
+            Assert.Equal(EnumErrorCodes.Success, env.Device.Punch(103, isBreak: true));
+        }
+
+        private static readonly string[] SentPunches = { "1 101 IN", "1 101 INOUT", "2 102 IN", "3 103 IN", "3 103 INBREAK" };
+
+        [Fact]
+        public void ReadPunchesSendsEachPunchToTheCloudOnce()
+        {
+            using (var env = new TestEnvironment())
+            {
+                var host = env.StartHost(ReadPunches, ReadPunches);
+                Punches(env);
+
+                PressTimeRecorder(host);
+                Assert.Equal(SentPunches, CloudTurnouts(env));
+                PressTimeRecorder(host);
+                Assert.Equal(SentPunches, CloudTurnouts(env));
+            }
+        }
+
+        [Fact]
+        public void PunchesReadWhileTheCloudIsInactiveAreSentOnceItIsAlive()
+        {
+            using (var env = new TestEnvironment())
+            {
+                var host = env.StartHost(ReadPunches, ReadPunches);
+                Punches(env);
+                host.SetCloudStatus("Inactive");
+
+                PressTimeRecorder(host);
+                Assert.Empty(CloudTurnouts(env));
+                Assert.Equal(SentPunches.Length, JArray.Parse(File.ReadAllText(OldPunchesFile(host))).Count);
+
+                host.SetCloudStatus("Alive");
+                PressTimeRecorder(host);
+                Assert.Equal(SentPunches, CloudTurnouts(env));
+                Assert.False(File.Exists(OldPunchesFile(host)));
+            }
+        }
+
+        [Fact]
+        public void TimerPassSendsPunchesWithoutAMenuPress()
+        {
+            using (var env = new TestEnvironment(timerSeconds: 1))
+            {
+                env.StartHost();
+                Punches(env);
+
+                WaitFor(() => CloudTurnouts(env).SequenceEqual(SentPunches));
+            }
+        }
+
+        [Fact]
+        public void DayOpenKeepsOpenStampsAndWritesTheCloudsOpenShiftsBackToAnEmptyDevice()
+        {
+            using (var env = new TestEnvironment())
+            {
+                var host = env.StartHost("5");
+                Punches(env);
+                Func<string> open = () => (string)host.Main.Invoke(21053809, "Brarovo.Front.Api.TimeRecorderTd10Plugin", "FiscalState", "{\"type\":\"open\"}", "FiscalRegister", 0, host.Main.Info.Id);
+
+                Assert.Equal("{}", open());
+                Assert.Equal(SentPunches, CloudTurnouts(env));
+                Assert.Equal(new[] { "2 102 IN" }, env.Device.Stamps.Select(s => $"{s.UniqueId} {s.CardId} {s.State}"));
+                var storage = Path.Combine(Path.GetDirectoryName(host.Main.LogPath), "Brarovo.Front.Api.TimeRecorderTd10Plugin", "data", "storage", "td10storage.json");
+                Assert.Equal(new[] { 2UL }, JArray.Parse(File.ReadAllText(storage)).Select(t => (ulong)t["id"]));
+
+                PressTimeRecorder(host);
+                Assert.Empty(env.Device.Stamps);
+                open();
+                Assert.Equal(new[] { "2 102 IN" }, env.Device.Stamps.Select(s => $"{s.UniqueId} {int.Parse(s.CardId)} {s.State}"));
+            }
+        }
+
+        [Fact]
+        public void LockDeviceStopsPollingAndUnlockDeviceResumesIt()
+        {
+            using (var env = new TestEnvironment(timerSeconds: 1))
+            {
+                var host = env.StartHost();
+                Func<string, int> count = text => Regex.Matches(File.ReadAllText(host.Main.LogPath), Regex.Escape(text)).Count;
+                WaitFor(() => count("Td10Worker :: started.") > 0 && count("Td10Worker :: started.") == count("Td10Worker :: Monitor finalized."));
+
+                CloudApiClient.CallOperation("LockDevice");
+                Assert.True(env.Device.Locked);
+                Thread.Sleep(2500);
+                Assert.True(env.Device.Locked);
+
+                CloudApiClient.CallOperation("UnlockDevice");
+                Assert.False(env.Device.Locked);
+                Assert.Equal(EnumErrorCodes.Success, env.Device.Punch(101));
+                WaitFor(() => CloudTurnouts(env).SequenceEqual(new[] { "1 101 IN" }));
+            }
+        }
+    }
+}
