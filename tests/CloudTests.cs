@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Brarovo.Front.Api.CloudApi.Client;
 using Brarovo.Front.Api.TimeRecorderTd10Plugin.Dtos;
-using FrontHost;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -20,16 +19,6 @@ namespace Td10Tests
         {
             var file = Path.Combine(env.RunDir, "cloud.json");
             return File.Exists(file) ? JArray.Parse(File.ReadAllText(file)).Select(t => $"{t["id"]} {t["card_id"]} {(EnumStampIndexState)(int)t["state"]}").ToArray() : new string[0];
-        }
-
-        private static string OldPunchesFile(Host host)
-        {
-            return Path.Combine(Path.GetDirectoryName(host.Main.LogPath), "Brarovo.Front.Api.TimeRecorderTd10Plugin", "data", "olddata.json");
-        }
-
-        private static void PressTimeRecorder(Host host)
-        {
-            host.Main.PressButton(Array.IndexOf(host.Main.Buttons(), "Time Recorder"));
         }
 
         private static void WaitFor(Func<bool> condition)
@@ -59,9 +48,9 @@ namespace Td10Tests
                 var host = env.StartHost(ReadPunches, ReadPunches);
                 Punches(env);
 
-                PressTimeRecorder(host);
+                TestEnvironment.Press(host.Main, "Time Recorder");
                 Assert.Equal(SentPunches, CloudTurnouts(env));
-                PressTimeRecorder(host);
+                TestEnvironment.Press(host.Main, "Time Recorder");
                 Assert.Equal(SentPunches, CloudTurnouts(env));
             }
         }
@@ -75,14 +64,14 @@ namespace Td10Tests
                 Punches(env);
                 host.SetCloudStatus("Inactive");
 
-                PressTimeRecorder(host);
+                TestEnvironment.Press(host.Main, "Time Recorder");
                 Assert.Empty(CloudTurnouts(env));
-                Assert.Equal(SentPunches.Length, JArray.Parse(File.ReadAllText(OldPunchesFile(host))).Count);
+                Assert.Equal(SentPunches.Length, JArray.Parse(File.ReadAllText(env.PluginData("olddata.json"))).Count);
 
                 host.SetCloudStatus("Alive");
-                PressTimeRecorder(host);
+                TestEnvironment.Press(host.Main, "Time Recorder");
                 Assert.Equal(SentPunches, CloudTurnouts(env));
-                Assert.False(File.Exists(OldPunchesFile(host)));
+                Assert.False(File.Exists(env.PluginData("olddata.json")));
             }
         }
 
@@ -110,10 +99,9 @@ namespace Td10Tests
                 Assert.Equal("{}", open());
                 Assert.Equal(SentPunches, CloudTurnouts(env));
                 Assert.Equal(new[] { "2 102 IN" }, env.Device.Stamps.Select(s => $"{s.UniqueId} {s.CardId} {s.State}"));
-                var storage = Path.Combine(Path.GetDirectoryName(host.Main.LogPath), "Brarovo.Front.Api.TimeRecorderTd10Plugin", "data", "storage", "td10storage.json");
-                Assert.Equal(new[] { 2UL }, JArray.Parse(File.ReadAllText(storage)).Select(t => (ulong)t["id"]));
+                Assert.Equal(new[] { 2UL }, JArray.Parse(File.ReadAllText(env.PluginData("storage/td10storage.json"))).Select(t => (ulong)t["id"]));
 
-                PressTimeRecorder(host);
+                TestEnvironment.Press(host.Main, "Time Recorder");
                 Assert.Empty(env.Device.Stamps);
                 open();
                 Assert.Equal(new[] { "2 102 IN" }, env.Device.Stamps.Select(s => $"{s.UniqueId} {int.Parse(s.CardId)} {s.State}"));

@@ -15,11 +15,6 @@ namespace Td10Tests
     {
         private const int ModuleId = 21053809;
 
-        private static void Press(Terminal terminal, string caption)
-        {
-            terminal.PressButton(Array.IndexOf(terminal.Buttons(), caption));
-        }
-
         private static void SetDeviceClock(TestEnvironment env, DateTime time)
         {
             new Uploader(env.Device.Address).SendDirectRequest<Td10SetDateRequest, Td10Response>(new Td10SetDateRequest(time));
@@ -70,7 +65,7 @@ namespace Td10Tests
             {
                 var host = env.StartHost("");
 
-                Press(host.Other, "Time Recorder");
+                TestEnvironment.Press(host.Other, "Time Recorder");
                 var reply = host.Other.Invoke(ModuleId, "TD10Client", "NotifyMessage",
                     new NotifyMessageResponse { Message = "hello", MessageType = EnumNotifyMessageType.WARN }, "test", 0, host.Main.Info.Id);
 
@@ -90,7 +85,7 @@ namespace Td10Tests
                 var host = env.StartHost("2");
                 ChangeUsers(env);
 
-                Press(host.Main, "Time Recorder");
+                TestEnvironment.Press(host.Main, "Time Recorder");
 
                 Assert.Equal(new[] { "103 Vera S", "104 Egor", "111 Anna Petrova" }, DeviceEmployees(env));
             }
@@ -104,7 +99,7 @@ namespace Td10Tests
                 var host = env.StartHost("1");
                 ChangeUsers(env);
 
-                Press(host.Other, "Time Recorder");
+                TestEnvironment.Press(host.Other, "Time Recorder");
 
                 Assert.Equal(new[] { "103 Vera S", "104 Egor", "111 Anna Petrova" }, DeviceEmployees(env));
                 var output = host.Other.Output();
@@ -121,18 +116,18 @@ namespace Td10Tests
             {
                 var host = env.StartHost("3", "5", "1");
                 env.Device.Punch(101);
-                var userStorage = Path.Combine(host.Main.LogPath, "..", "Brarovo.Front.Api.TimeRecorderTd10Plugin", "data", "storage", "user_storage.json");
+                var userStorage = env.PluginData("storage/user_storage.json");
                 Assert.True(File.Exists(userStorage));
 
-                Press(host.Main, "Time Recorder");
+                TestEnvironment.Press(host.Main, "Time Recorder");
                 Assert.Empty(env.Device.Employees);
                 Assert.False(File.Exists(userStorage));
 
-                Press(host.Main, "Time Recorder");
+                TestEnvironment.Press(host.Main, "Time Recorder");
                 Assert.Empty(env.Device.Stamps);
 
                 SetDeviceClock(env, new DateTime(2020, 1, 1));
-                Press(host.Main, "Time Recorder");
+                TestEnvironment.Press(host.Main, "Time Recorder");
                 Assert.True(ClockIsNow(env));
             }
         }
@@ -172,7 +167,7 @@ namespace Td10Tests
                 var host = env.StartHost("1");
                 SetDeviceClock(env, new DateTime(2020, 1, 1));
 
-                Press(host.Other, "Td10Test");
+                TestEnvironment.Press(host.Other, "Td10Test");
 
                 Assert.True(ClockIsNow(env));
                 Assert.Contains(host.Other.Output(), line => line.StartsWith("POPUP Td10Test: {\"result\":\"OK\""));

@@ -51,6 +51,17 @@ namespace Td10Tests
             return terminal;
         }
 
+        /// <summary>A file under the main terminal's data folder of the Time Recorder plug-in.</summary>
+        public string PluginData(string relativePath)
+        {
+            return Path.Combine(RunDir, "Main", "Brarovo.Front.Api.TimeRecorderTd10Plugin", "data", relativePath);
+        }
+
+        public static void Press(Terminal terminal, string caption)
+        {
+            terminal.PressButton(Array.IndexOf(terminal.Buttons(), caption));
+        }
+
         public static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
