@@ -1,11 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Brarovo.Front.Api;
 using Brarovo.Front.Api.CloudApi.Client;
+using Brarovo.Front.Api.TimeRecorderTd10Plugin;
 using Brarovo.Front.Api.TimeRecorderTd10Plugin.Dtos;
+using FrontHost;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -51,6 +56,27 @@ namespace Td10Tests
                 TestEnvironment.Press(host.Main, "Time Recorder");
                 Assert.Equal(SentPunches, CloudTurnouts(env));
                 TestEnvironment.Press(host.Main, "Time Recorder");
+                Assert.Equal(SentPunches, CloudTurnouts(env));
+            }
+        }
+
+        [Fact]
+        public void ReadPunchesWaitsForATimerPassThatIsRunning()
+        {
+            using (var env = new TestEnvironment())
+            {
+                var host = env.StartHost(ReadPunches);
+                Punches(env);
+                var plugins = (List<IFrontPlugin>)typeof(Terminal).GetField("plugins", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Main);
+                var timerLock = typeof(TimeRecorderTd10).GetField("lockTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugins.OfType<TimeRecorderTd10>().Single());
+                var press = new Thread(() => TestEnvironment.Press(host.Main, "Time Recorder"));
+
+                lock (timerLock)
+                {
+                    press.Start();
+                    Assert.False(SpinWait.SpinUntil(() => CloudTurnouts(env).Any(), 2000));
+                }
+                press.Join();
                 Assert.Equal(SentPunches, CloudTurnouts(env));
             }
         }
@@ -105,6 +131,24 @@ namespace Td10Tests
                 Assert.Empty(env.Device.Stamps);
                 open();
                 Assert.Equal(new[] { "2 102 IN" }, env.Device.Stamps.Select(s => $"{s.UniqueId} {int.Parse(s.CardId)} {s.State}"));
+            }
+        }
+
+        [Fact]
+        public void DayOpenSkipsACardThatIsNotANumberAndUnlocksTheDevice()
+        {
+            using (var env = new TestEnvironment())
+            {
+                var host = env.StartHost();
+                Punches(env);
+                var odd = new Td10AddPunchRequest(0, EnumStampIndexState.IN, DateTime.Now, null);
+                odd.Stamp.CardId = "A7";
+                new Uploader(env.Device.Address).SendDirectRequest<Td10AddPunchRequest, Td10Response>(odd);
+
+                Assert.Equal("{}", host.Main.Invoke(21053809, "Brarovo.Front.Api.TimeRecorderTd10Plugin", "FiscalState", "{\"type\":\"open\"}", "FiscalRegister", 0, host.Main.Info.Id));
+                Assert.Equal(SentPunches, CloudTurnouts(env));
+                Assert.Equal(new[] { "2 102 IN", "4 A7 IN" }, env.Device.Stamps.Select(s => $"{s.UniqueId} {s.CardId} {s.State}"));
+                Assert.False(env.Device.Locked);
             }
         }
 

@@ -47,6 +47,9 @@ namespace Td10Tests
                 Assert.False(worker.DeleteEmployee(404, "Nobody"));
 
                 Assert.Contains($"ERROR Time Recorder: Error Code :{(int)EnumErrorCodes.EmployeeNotFound}\nError message : {EnumErrorCodes.EmployeeNotFound.GetEnumMemberValue()}", terminal.Output());
+
+                env.Device.Dispose();
+                Assert.Equal(10000, worker.ReadAllEmployees().Item2.ErrorCode);
             }
         }
 

@@ -156,6 +156,9 @@ namespace Td10Tests
                 var unknown = send("{\"trans_id\":\"t-1\",\"command\":\"ErrorCommand\"}");
                 Assert.Equal("ERROR", unknown.Result);
                 Assert.Equal("t-1", unknown.TransactionId);
+
+                env.Device.Dispose();
+                Assert.Equal("ERROR", send(JsonConvert.SerializeObject(new Td10ExternalRequest(EnumExternalCommand.RemoveAllPunches))).Result);
             }
         }
 

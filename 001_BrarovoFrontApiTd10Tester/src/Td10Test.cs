@@ -182,6 +182,7 @@ namespace Brarovo.Front.Api.Td10Tester
         /// </summary>
         public void Dispose()
         {
+            subscribtions.Dispose();
         }
         #endregion IDispose
     }

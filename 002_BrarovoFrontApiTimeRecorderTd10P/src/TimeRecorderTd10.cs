@@ -306,7 +306,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                 ErrorResponse errorResponse = null;
                 // Commands are refused while a timer pass runs, so two flows never talk to the
                 // device at once. This check is not under the timer lock, so a pass can still
-                // start right after it.
+                // start right after it; the punch pass below takes that lock and waits for it.
                 if (!Td10TimerRunning)
                 {
                     switch (_command)
@@ -315,10 +315,11 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                             errorResponse = worker.SetDateTime();
                             break;
                         case Td10ExternalRequestResponse.EnumExternalCommand.ReadAllPunches:
-                            PunchesAction();
+                            lock (lockTimer)
+                                PunchesAction();
                             break;
                         case Td10ExternalRequestResponse.EnumExternalCommand.RemoveAllPunches:
-                            worker.DeleteAllPunches();
+                            errorResponse = worker.DeleteAllPunches();
                             break;
                         case Td10ExternalRequestResponse.EnumExternalCommand.RemoveAllUsers:
                             errorResponse = worker.DeleteAllEmployee();
@@ -410,7 +411,8 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                 // The order matters: first the pending punches are sent to the cloud, then the
                 // open shifts are pulled from the cloud back into the device, then the device is
                 // read again to rebuild local storage.
-                PunchesAction();
+                lock (lockTimer)
+                    PunchesAction();
 
                 GetPunchesFromBraratroWeb();
 
@@ -1061,7 +1063,8 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                     case 3:
                         {
                             if (!Td10TimerRunning)
-                                PunchesAction();
+                                lock (lockTimer)
+                                    PunchesAction();
                             else
                                 vm.ShowOkPopup("Time Recorder", "Идет обработка пробивок по таймеру.\nПовторите запрос ещё раз.");
                         }
@@ -1173,7 +1176,8 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                 case 10008:
                     {
                         if (!Td10TimerRunning)
-                            PunchesAction();
+                            lock (lockTimer)
+                                PunchesAction();
                         else
                             obj.Item1.ShowOkPopup("Time Recorder", "Идет обработка пробивок по таймеру.\nПовторите запрос ещё раз.");
                     }
@@ -1205,8 +1209,9 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
         /// </summary>
         private Guid? GetGuidByCardId(string cardId)
         {
-            // A card id that is not a number throws here, and the caller does not catch it.
-            int card = Convert.ToInt32(cardId);
+            // A card id that is not a number matches no user, so callers skip it like an unknown card.
+            if (!int.TryParse(cardId, out int card))
+                return null;
             return userList?.FirstOrDefault(x => x.Card == card)?.Id;
         }
 

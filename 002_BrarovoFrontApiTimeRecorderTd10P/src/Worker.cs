@@ -76,8 +76,8 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
         public ErrorResponse SetDateTime()
         {
             PluginContext.Log.Info($"{nameof(Worker)}.{nameof(SetDateTime)} :: started.");
-            // When locking fails, Locker yields a default tuple, so response and error are both
-            // null and the cashier sees the success notification.
+            // When locking fails, Locker yields a default tuple; with no response GetErrorResult
+            // gives error 10000, so the cashier sees the error, not the success notification.
             var tuple = Locker(() => uploader.SendDirectRequest<Td10SetDateRequest, Td10Response>(new Td10SetDateRequest()));
             var response = tuple.Item1;
             var error = tuple.Item2;
@@ -104,11 +104,10 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
         internal void DeletePunch(ulong punchId)
         {
             PluginContext.Log.Info($"{nameof(Worker)}.{nameof(DeletePunch)} :: started.");
-            // Sent without Locker, so the caller is responsible for any lock around this call;
-            // only the transport error is checked, not response.Error.
+            // Sent without Locker, so the caller is responsible for any lock around this call.
             var tuple = uploader.SendDirectRequest<Td10DeletePunchRequest, Td10Response>(
                             new Td10DeletePunchRequest(punchId));
-            var error = tuple.Item2;
+            var error = GetErrorResult(tuple.Item1?.Error, tuple.Item2);
             if (error != null)
             {
                 PluginContext.Log.Error($"{nameof(Worker)}.{nameof(DeletePunch)} :: " +
@@ -127,9 +126,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
             PluginContext.Log.Info($"{nameof(Worker)}.{nameof(DeleteAllPunches)} :: started.");
             var tuple = Locker(() => uploader.SendDirectRequest<Td10Request, Td10Response>(
                 new Td10Request(EnumTd10Command.DeleteAllPunches)));
-            // Only the transport error is inspected here; an error reported inside the response
-            // body is not examined.
-            var error = tuple.Item2;
+            var error = GetErrorResult(tuple.Item1?.Error, tuple.Item2);
             if (error != null)
             {
                 PluginContext.Log.Error($"{nameof(Worker)}.{nameof(DeleteAllPunches)} :: " +
@@ -183,9 +180,10 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
             {
                 (response, error) = Locker(() => uploader.SendDirectRequest<Td10Request, Td10ReadEmployeeResponse>(
                             new Td10Request(command)));
-                // The merged error is computed but the loop neither stops on it nor returns it;
-                // the method always returns null as its error.
+                // The first error stops paging and is returned with the pages read so far.
                 error = GetErrorResult(response?.Error, error);
+                if (error != null)
+                    break;
 
                 if (response?.Employee?.EmployeeIndex?.Any() == true)
                 {
@@ -195,7 +193,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
 
             } while (response?.More == EnumMoreState.DataAvailable);
             PluginContext.Log.Info($"{nameof(Worker)}.{nameof(ReadAllEmployees)} :: finished.");
-            return (result, null);
+            return (result, error);
         }
 
         public bool DeleteEmployee(int cardId, string name)
@@ -275,7 +273,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
             return result;
         }
         /// <summary>
-        /// Same paging scheme as ReadAllEmployees, but here the first error stops paging and is
+        /// Same paging scheme as ReadAllEmployees, and here too the first error stops paging and is
         /// returned. Punches stay null when no page held any stamp, so callers must handle a null
         /// list as well as an empty one.
         /// </summary>
