@@ -43,6 +43,12 @@ namespace Td10Tests
             Assert.Equal(EnumErrorCodes.Success, env.Device.Punch(103, isBreak: true));
         }
 
+        /// <summary>The fiscal register opens the cash day on the main terminal.</summary>
+        private static string DayOpen(Host host)
+        {
+            return (string)host.Main.Invoke(21053809, "Brarovo.Front.Api.TimeRecorderTd10Plugin", "FiscalState", "{\"type\":\"open\"}", "FiscalRegister", 0, host.Main.Info.Id);
+        }
+
         private static readonly string[] SentPunches = { "1 101 IN", "1 101 INOUT", "2 102 IN", "3 103 IN", "3 103 INBREAK" };
 
         [Fact]
@@ -120,16 +126,15 @@ namespace Td10Tests
             {
                 var host = env.StartHost("5");
                 Punches(env);
-                Func<string> open = () => (string)host.Main.Invoke(21053809, "Brarovo.Front.Api.TimeRecorderTd10Plugin", "FiscalState", "{\"type\":\"open\"}", "FiscalRegister", 0, host.Main.Info.Id);
 
-                Assert.Equal("{}", open());
+                Assert.Equal("{}", DayOpen(host));
                 Assert.Equal(SentPunches, CloudTurnouts(env));
                 Assert.Equal(new[] { "2 102 IN" }, env.Device.Stamps.Select(s => $"{s.UniqueId} {s.CardId} {s.State}"));
                 Assert.Equal(new[] { 2UL }, JArray.Parse(File.ReadAllText(env.PluginData("storage/td10storage.json"))).Select(t => (ulong)t["id"]));
 
                 TestEnvironment.Press(host.Main, "Time Recorder");
                 Assert.Empty(env.Device.Stamps);
-                open();
+                DayOpen(host);
                 Assert.Equal(new[] { "2 102 IN" }, env.Device.Stamps.Select(s => $"{s.UniqueId} {int.Parse(s.CardId)} {s.State}"));
             }
         }
@@ -145,7 +150,7 @@ namespace Td10Tests
                 odd.Stamp.CardId = "A7";
                 new Uploader(env.Device.Address).SendDirectRequest<Td10AddPunchRequest, Td10Response>(odd);
 
-                Assert.Equal("{}", host.Main.Invoke(21053809, "Brarovo.Front.Api.TimeRecorderTd10Plugin", "FiscalState", "{\"type\":\"open\"}", "FiscalRegister", 0, host.Main.Info.Id));
+                Assert.Equal("{}", DayOpen(host));
                 Assert.Equal(SentPunches, CloudTurnouts(env));
                 Assert.Equal(new[] { "2 102 IN", "4 A7 IN" }, env.Device.Stamps.Select(s => $"{s.UniqueId} {s.CardId} {s.State}"));
                 Assert.False(env.Device.Locked);
