@@ -51,8 +51,8 @@ namespace Brarovo.Front.Api.Td10Tester
         /// </summary>
         private void Td10TestButton(ValueTuple<IViewManager, IReceiptPrinter> obj)
         {
-            Td10ExternalRequest ex = null;
-            Td10ExternalResponse rs = null;
+            Td10ExternalRequest request = null;
+            Td10ExternalResponse response = null;
             try
             {                
                 ITerminal terminal = FindGeneralTerminal();
@@ -70,50 +70,51 @@ namespace Brarovo.Front.Api.Td10Tester
                     "Удалить данные о пробивках на устройстве",
                     "Ошибочная команда"
                 };
-                // Any result outside 0..5, such as a dismissed chooser, leaves ex null and ends
-                // the handler without sending anything.
+                // Any result outside 0..5, such as a dismissed chooser, leaves request null and
+                // ends the handler without sending anything.
                 int choose = obj.Item1.ShowChooserPopup("Выберите меню", menu, -1, ButtonWidth.Wide, null);
                 switch (choose)
                 {
                     case 0:
-                        ex = new Td10ExternalRequest(EnumExternalCommand.SetDate);
+                        request = new Td10ExternalRequest(EnumExternalCommand.SetDate);
                         break;
                     case 1:
-                        ex = new Td10ExternalRequest(EnumExternalCommand.RefreshUsers);
+                        request = new Td10ExternalRequest(EnumExternalCommand.RefreshUsers);
                         break;
                     case 2:
-                        ex = new Td10ExternalRequest(EnumExternalCommand.RemoveAllUsers);
+                        request = new Td10ExternalRequest(EnumExternalCommand.RemoveAllUsers);
                         break;
                     case 3:
-                        ex = new Td10ExternalRequest(EnumExternalCommand.ReadAllPunches);
+                        request = new Td10ExternalRequest(EnumExternalCommand.ReadAllPunches);
                         break;
                     case 4:
-                        ex = new Td10ExternalRequest(EnumExternalCommand.RemoveAllPunches);
+                        request = new Td10ExternalRequest(EnumExternalCommand.RemoveAllPunches);
                         break;
                     case 5:
-                        ex = new Td10ExternalRequest(EnumExternalCommand.ErrorCommand);
+                        request = new Td10ExternalRequest(EnumExternalCommand.ErrorCommand);
                         break;
                 }
 
-                if (ex == null)
+                if (request == null)
                 {
                     return;
                 }
 
-                string data = JsonConvert.SerializeObject(ex);
-                PluginContext.Log.Info($"Td10TestButton ({ex.TransactionId}) :: Send message to {terminal.Name} / {terminal.Id} ()\n{data}");
+                string data = JsonConvert.SerializeObject(request);
+                PluginContext.Log.Info($"Td10TestButton ({request.TransactionId}) :: Send message to {terminal.Name} / {terminal.Id} ()\n{data}");
                 // The module id and the operation names must match what the device service
                 // registers, or the call fails and is reported through the outer catch.
                 string result = PluginContext.Operations.CallExternalOperation<string, string>(21053809, "TD10Server", "ExternalRequest", data, terminal);
-                PluginContext.Log.Info($"Td10TestButton ({ex.TransactionId}) :: Receive message from {terminal.Name} / {terminal.Id} ()\n{result}");
-                // An empty or null reply shows no popup, and rs stays null for the final log line.
+                PluginContext.Log.Info($"Td10TestButton ({request.TransactionId}) :: Receive message from {terminal.Name} / {terminal.Id} ()\n{result}");
+                // An empty or null reply shows no popup, and response stays null for the final log
+                // line.
                 if (!string.IsNullOrEmpty(result))
                 {
                     try
                     {
                         // Deserialization checks that the reply has the response shape. The popup
                         // still shows the raw JSON text.
-                        rs = JsonConvert.DeserializeObject<Td10ExternalResponse>(result);
+                        response = JsonConvert.DeserializeObject<Td10ExternalResponse>(result);
                         obj.Item1.ShowOkPopup(PluginName, result);
                     }
                     catch (Exception e)
@@ -129,9 +130,9 @@ namespace Brarovo.Front.Api.Td10Tester
                 PluginContext.Log.Error("Td10TestButton :: " + e.Message, e);
                 obj.Item1.ShowErrorPopup(e.Message);
             }
-            // This runs on every path except the early return, including after errors, so rs may
-            // be null here.
-            PluginContext.Log.Info($"Td10TestButton :: Received result from {rs}");
+            // This runs on every path except the early return, including after errors, so
+            // response may be null here.
+            PluginContext.Log.Info($"Td10TestButton :: Received result from {response}");
         }
 
         /// <summary>
@@ -141,18 +142,18 @@ namespace Brarovo.Front.Api.Td10Tester
         private ITerminal FindGeneralTerminal()
         {
             ITerminal result = null;
-            foreach (var p in PluginContext.Operations.GetTerminals())
+            foreach (var terminal in PluginContext.Operations.GetTerminals())
             {
                 try
                 {
                     // A null reply throws here, and that terminal is treated as not having the
                     // service, like any call failure.
-                    bool pingres = PluginContext.Operations.CallExternalOperation<string, string>(21053809, "TD10Server", "Ping", "Ping", p).Equals("Pong");
+                    bool pingres = PluginContext.Operations.CallExternalOperation<string, string>(21053809, "TD10Server", "Ping", "Ping", terminal).Equals("Pong");
                     if (pingres)
                     {
-                        PluginContext.Log.Info($"TD10Server action  found at terminal '{p.Name}' ({p.Id}).");
-                        PluginContext.Operations.AddNotificationMessage($"TD10Server найден на терминале '{p.Name}' ({p.Id}).", PluginName, TimeSpan.FromSeconds(30));
-                        result = p;
+                        PluginContext.Log.Info($"TD10Server action  found at terminal '{terminal.Name}' ({terminal.Id}).");
+                        PluginContext.Operations.AddNotificationMessage($"TD10Server найден на терминале '{terminal.Name}' ({terminal.Id}).", PluginName, TimeSpan.FromSeconds(30));
+                        result = terminal;
                         // Stopping at the first match means a later terminal with the service is
                         // never pinged.
                         break;
@@ -160,7 +161,7 @@ namespace Brarovo.Front.Api.Td10Tester
                 }
                 catch (Exception e)
                 {
-                    PluginContext.Log.Error($"TD10Server action not found at terminal '{p.Name}' ({p.Id}). {e.Message}");
+                    PluginContext.Log.Error($"TD10Server action not found at terminal '{terminal.Name}' ({terminal.Id}). {e.Message}");
                 }
             }
 

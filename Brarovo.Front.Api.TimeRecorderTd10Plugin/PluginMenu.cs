@@ -22,12 +22,12 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
         {
             get
             {
-                var po = new List<PluginMenu> {
+                var menu = new List<PluginMenu> {
                             new PluginMenu(10005, "Обновить пользователей на устройстве"),
                     };
                 if (TimeRecorderTd10.IsMainTerminal)
                 {
-                    po.AddRange(new List<PluginMenu> {
+                    menu.AddRange(new List<PluginMenu> {
                             new PluginMenu(10003, "Синхронизировать время"),
                             new PluginMenu(10006, "Удалить пользователей на устройстве"),
                             new PluginMenu(10008, "Считать данные о пробивках с устройства"),
@@ -35,7 +35,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                         });
                 }
 
-                return po;
+                return menu;
             }
         }
     }

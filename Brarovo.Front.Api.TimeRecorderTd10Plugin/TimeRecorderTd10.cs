@@ -278,10 +278,10 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
             
             try
             {
-                JObject jPeth = null;
+                JObject jRequest = null;
                 try
                 {
-                    jPeth = JObject.Parse(obj.Item1);
+                    jRequest = JObject.Parse(obj.Item1);
                 }
                 catch (Exception e)
                 {
@@ -290,7 +290,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                 }
                 // trans_id is checked before command, so an error about the command still carries
                 // the transaction id back to the caller.
-                var trans_id = jPeth.GetValue("trans_id")?.ToObject<string>();
+                var trans_id = jRequest.GetValue("trans_id")?.ToObject<string>();
                 if (trans_id == null)
                 {
                     throw new Exception("Нет trans_id");
@@ -298,7 +298,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
 
                 _transId = trans_id;
 
-                _command = (jPeth.GetValue("command") ?? throw new Exception("Не распознана или отсутствует входящая команда"))
+                _command = (jRequest.GetValue("command") ?? throw new Exception("Не распознана или отсутствует входящая команда"))
                     .ToObject<Td10ExternalRequestResponse.EnumExternalCommand>();
 
                 PluginContext.Log.Info($"ExternalRequestOperation ({_transId}):: Command : '{PluginHelpers.GetEnumMemberValue(_command)}'. started.");
@@ -1007,9 +1007,9 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                 {
                     PunchesAction();
                 }
-                catch (Exception eE)
+                catch (Exception ex)
                 {
-                    PluginContext.Log.Error("Td10Worker (Exception)", eE);
+                    PluginContext.Log.Error("Td10Worker (Exception)", ex);
                 }
                 finally
                 {

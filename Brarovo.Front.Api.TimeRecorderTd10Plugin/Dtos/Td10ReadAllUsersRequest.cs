@@ -45,14 +45,14 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin.Dtos
         /// Работники.
         /// </summary>
         [XmlElement(ElementName = "Employee")]
-        public Employee1 Employee { get; set; }
+        public EmployeeList Employee { get; set; }
     }
 
     /// <summary>
     /// Отдельный контейнер(?) работников.
     /// </summary>
     [XmlRoot(ElementName = "Employee")]
-    public class Employee1
+    public class EmployeeList
     {
         /// <summary>
         /// Работники.

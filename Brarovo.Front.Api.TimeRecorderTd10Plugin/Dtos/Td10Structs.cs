@@ -423,7 +423,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin.Dtos
         /// Работник.
         /// </summary>
         [XmlElement(ElementName = "Employee")]
-        public Employee2 Employee { get; set; }
+        public EmployeeCard Employee { get; set; }
 
         /// <summary>
         /// Parameterless constructor used by XmlSerializer. It fixes the DeleteEmployee command.
@@ -433,7 +433,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin.Dtos
         {
             // The card number is written without padding, e.g. 7 gives "7", unlike the "000"
             // format used when adding an employee.
-            Employee = new Employee2() { CardId = cardId.ToString() };
+            Employee = new EmployeeCard() { CardId = cardId.ToString() };
         }
     }
 
@@ -441,7 +441,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin.Dtos
     /// Holds only CardId, so a delete request carries no other employee data.
     /// </summary>
     [XmlRoot(ElementName = "Employee")]
-    public class Employee2
+    public class EmployeeCard
     {
         /// <summary>
         /// Номер карточки.

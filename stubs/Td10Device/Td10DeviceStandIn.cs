@@ -148,7 +148,7 @@ namespace Td10Device
                     {
                         Amount = employeePage.Count,
                         More = employeeCursor < employees.Count ? EnumMoreState.DataAvailable : EnumMoreState.NoMoreData,
-                        Employee = employeePage.Any() ? new Employee1 { EmployeeIndex = employeePage } : null
+                        Employee = employeePage.Any() ? new EmployeeList { EmployeeIndex = employeePage } : null
                     }.Answer(command);
                 case "GetActualPunches":
                 case "GetNextActualPunches":
