@@ -381,13 +381,6 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
             return !RefreshUserList(terminal) ? "failed" : "OK";
         }
 
-        private DateTime temporaryDateTime
-        {
-            get
-            {
-                return DateTime.Now;
-            }
-        }
         #endregion
 
         #region Go to API
@@ -418,9 +411,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
 
                 List<NotifyTurnout> turnouts = new List<NotifyTurnout>();
                 PluginContext.Log.Info("FiscalStateNotify.ReadAllPunches");
-                var (punchesNullable, errorResponseNullable) = worker.ReadAllPunches();
-                List<StampIndex> punches = punchesNullable;
-                ErrorResponse errorResponse = errorResponseNullable;
+                var (punches, errorResponse) = worker.ReadAllPunches();
                 if (errorResponse == null)
                 {
                     // Only punches still in state IN, which are open shifts, are kept in storage.
@@ -478,7 +469,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                 }
 
                 // Storage is cleaned using the current local time.
-                PluginHelpers.CleanStorageOnClose(temporaryDateTime);
+                PluginHelpers.CleanStorageOnClose(DateTime.Now);
                 PluginContext.Log.Info($"FiscalStateNotify.Open :: CleanStorageOnClose.");
 
                 RefreshUserList();
@@ -810,9 +801,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
 
                 List<StampIndex> externalPunches = null;
                 PluginContext.Log.Info("GetPunchesFromBraratroWeb.ReadAllPunches");
-                var (punchesNullable, errorResponseNullable) = worker.ReadAllPunches();
-                List<StampIndex> punches = punchesNullable;
-                ErrorResponse errorResponse = errorResponseNullable;
+                var (punches, errorResponse) = worker.ReadAllPunches();
                 if (errorResponse == null)
                 {
                     // The device is read before anything is added, so an INOUT punch can keep the
@@ -834,33 +823,23 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                         switch (punch.State)
                         {
                             case EnumStampIndexState.IN:
-                                worker.AddPunch(name, punch.CardId.Value, punch.State, new DateTime?(punch.StateTime),
+                                worker.AddPunch(name, punch.CardId.Value, punch.State, punch.StateTime,
                                     null, punch.Id);
                                 break;
                             case EnumStampIndexState.INOUT:
                                 // If the device has no matching IN time, this fixed date is
                                 // written as the IN time.
                                 var dateTime = new DateTime(2007, 1, 1, 0, 0, 0);
-                                DateTime? date = externalPunches?.FirstOrDefault(u => u.UniqueId == punch.Id)?.In
+                                DateTime? turnInDateTime = externalPunches?.FirstOrDefault(u => u.UniqueId == punch.Id)?.In
                                     ?.GetDateTime();
-                                DateTime? dateTime2;
-                                if (date == null)
-                                {
-                                    date = dateTime2 = null;
-                                    dateTime2 = date;
-                                }
-                                else
-                                    dateTime2 = date;
-
-                                DateTime? turnInDateTime = dateTime2;
                                 if (turnInDateTime != null)
                                     dateTime = turnInDateTime.Value;
 
                                 worker.AddPunch(name,
                                     punch.CardId.Value,
                                     punch.State, 
-                                    new DateTime?(dateTime),
-                                    new DateTime?(punch.StateTime),
+                                    dateTime,
+                                    punch.StateTime,
                                     punch.Id);
                                 break;
                         }

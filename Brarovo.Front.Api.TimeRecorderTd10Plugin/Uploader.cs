@@ -167,8 +167,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                 {
                     using (XmlReader xmlReader = XmlReader.Create(textReader))
                     {
-                        var SerResult = (TResponse)deSerXml.Deserialize(xmlReader, CatchXmlError());
-                        result.Item1 = SerResult;
+                        result.Item1 = (TResponse)deSerXml.Deserialize(xmlReader, CatchXmlError());
                     }
                 }
             }

@@ -47,9 +47,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
             var result = false;
             // Lock and Unlock send directly, not through Locker, because Locker itself calls them;
             // routing them through Locker would recurse.
-            var tuple = uploader.SendDirectRequest<Td10Request, Td10Response>(new Td10Request(EnumTd10Command.Lock));
-            var response = tuple.Item1;
-            var error = tuple.Item2;
+            var (response, error) = uploader.SendDirectRequest<Td10Request, Td10Response>(new Td10Request(EnumTd10Command.Lock));
             // A device-level error in the response body and a transport error are merged into one;
             // null from GetErrorResult is the only success signal.
             error = GetErrorResult(response?.Error, error);
@@ -63,9 +61,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
         {
             PluginContext.Log.Info($"{nameof(Worker)}.{nameof(Unlock)} :: started.");
             var result = false;
-            var tuple = uploader.SendDirectRequest<Td10Request, Td10Response>(new Td10Request(EnumTd10Command.Unlock));
-            var response = tuple.Item1;
-            var error = tuple.Item2;
+            var (response, error) = uploader.SendDirectRequest<Td10Request, Td10Response>(new Td10Request(EnumTd10Command.Unlock));
             error = GetErrorResult(response?.Error, error);
             if (error == null)
                 result = true;
@@ -78,9 +74,7 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
             PluginContext.Log.Info($"{nameof(Worker)}.{nameof(SetDateTime)} :: started.");
             // When locking fails, Locker yields a default tuple; with no response GetErrorResult
             // gives error 10000, so the cashier sees the error, not the success notification.
-            var tuple = Locker(() => uploader.SendDirectRequest<Td10SetDateRequest, Td10Response>(new Td10SetDateRequest()));
-            var response = tuple.Item1;
-            var error = tuple.Item2;
+            var (response, error) = Locker(() => uploader.SendDirectRequest<Td10SetDateRequest, Td10Response>(new Td10SetDateRequest()));
             error = GetErrorResult(response?.Error, error);
             if (error != null)
             {
@@ -145,10 +139,8 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
         internal ErrorResponse DeleteAllEmployee()
         {
             PluginContext.Log.Info($"{nameof(Worker)}.{nameof(DeleteAllEmployee)} :: started.");
-            var tuple = Locker(() => uploader.SendDirectRequest<Td10Request, Td10Response>(
+            var (response, error) = Locker(() => uploader.SendDirectRequest<Td10Request, Td10Response>(
                 new Td10Request(EnumTd10Command.DeleteAllEmployee)));
-            var response = tuple.Item1;
-            var error = tuple.Item2;
             error = GetErrorResult(response?.Error, error);
             if (error != null)
             {
@@ -200,10 +192,8 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
         {
             var result = false;
             PluginContext.Log.Info($"{nameof(Worker)}.{nameof(DeleteEmployee)} :: started.");
-            var tuple = Locker(() => uploader.SendDirectRequest<Td10DeleteEmployeeRequest, Td10Response>(
+            var (response, error) = Locker(() => uploader.SendDirectRequest<Td10DeleteEmployeeRequest, Td10Response>(
                             new Td10DeleteEmployeeRequest(cardId)));
-            var response = tuple.Item1;
-            var error = tuple.Item2;
             error = GetErrorResult(response?.Error, error);
             if (error != null)
             {
@@ -225,10 +215,8 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
             DateTime? outDate, ulong uniqueId = 0)
         {
             PluginContext.Log.Info($"{nameof(Worker)}.{nameof(AddPunch)} :: started.");
-            var tuple = uploader.SendDirectRequest<Td10AddPunchRequest, Td10Response>(
+            var (response, error) = uploader.SendDirectRequest<Td10AddPunchRequest, Td10Response>(
                 new Td10AddPunchRequest(cardId, state, inDate, outDate, uniqueId));
-            var response = tuple.Item1;
-            var error = tuple.Item2;
             error = GetErrorResult(response?.Error, error);
             if (error != null)
             {
@@ -254,10 +242,8 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
         {
             var result = false;
             PluginContext.Log.Info($"{nameof(Worker)}.{nameof(SetEmployee)} :: started.");
-            var tuple = uploader.SendDirectRequest<Td10SetEmployeeRequest, Td10Response>(new Td10SetEmployeeRequest(name,
+            var (response, error) = uploader.SendDirectRequest<Td10SetEmployeeRequest, Td10Response>(new Td10SetEmployeeRequest(name,
                     cardId, groupId, adminState, userState));
-            var response = tuple.Item1;
-            var error = tuple.Item2;
             error = GetErrorResult(response?.Error, error);
             if (error != null)
             {
