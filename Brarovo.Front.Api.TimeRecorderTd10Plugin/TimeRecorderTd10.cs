@@ -790,9 +790,9 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                 var response = string.Empty;
                 using (Stream responseStream = cloudClient.CallWebAndGetStream<object>(GetOpenCommand, new { }))
                 {
-                    using (StreamReader fileReader = new StreamReader(responseStream))
+                    using (StreamReader responseReader = new StreamReader(responseStream))
                     {
-                        response = fileReader.ReadToEnd();
+                        response = responseReader.ReadToEnd();
                         PluginHelpers.Debug(PluginContext.Log, response);
                     }
                 }
@@ -937,9 +937,9 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                         PluginContext.Log.Info("PunchesAction :: CloudApiConnectionStatus = Alive.");
                         using (Stream responseStream = cloudClient.CallWebAndGetStream<object>(SaveClockDataCommand, punchesList))
                         {
-                            using (StreamReader fileReader = new StreamReader(responseStream))
+                            using (StreamReader responseReader = new StreamReader(responseStream))
                             {
-                                var response = fileReader.ReadToEnd();
+                                var response = responseReader.ReadToEnd();
                                 PluginHelpers.Debug(PluginContext.Log, response);
                             }
                         }

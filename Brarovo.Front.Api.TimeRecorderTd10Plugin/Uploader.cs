@@ -123,14 +123,14 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
                 var serXml = new XmlSerializer(typeof(TRequest));
                 string strValue = string.Empty;
                 //Сериализация объекта в XML-строку
-                using (var schemaStringWriter = new Utf8StringWriter())
+                using (var requestWriter = new Utf8StringWriter())
                 {
-                    using (XmlWriter xmlWriter = XmlWriter.Create(schemaStringWriter))
+                    using (XmlWriter xmlWriter = XmlWriter.Create(requestWriter))
                     {
                         serXml.Serialize(xmlWriter, requestData);
                         // Namespaces are stripped from the serialized request before sending, so
                         // the device receives unqualified element names.
-                        strValue = PluginHelpers.RemoveAllNamespaces(schemaStringWriter.ToString()); // убираем все наимен.
+                        strValue = PluginHelpers.RemoveAllNamespaces(requestWriter.ToString()); // убираем все наимен.
                     }
                 }
                 PluginHelpers.Debug(PluginContext.Log, "Uploader.SendDirectRequest :: Request " + url + " =>\n" + strValue);
