@@ -99,9 +99,9 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
         {
             PluginContext.Log.Info($"{nameof(Worker)}.{nameof(DeletePunch)} :: started.");
             // Sent without Locker, so the caller is responsible for any lock around this call.
-            var tuple = uploader.SendDirectRequest<Td10DeletePunchRequest, Td10Response>(
+            var (response, error) = uploader.SendDirectRequest<Td10DeletePunchRequest, Td10Response>(
                             new Td10DeletePunchRequest(punchId));
-            var error = GetErrorResult(tuple.Item1?.Error, tuple.Item2);
+            error = GetErrorResult(response?.Error, error);
             if (error != null)
             {
                 PluginContext.Log.Error($"{nameof(Worker)}.{nameof(DeletePunch)} :: " +
@@ -118,9 +118,9 @@ namespace Brarovo.Front.Api.TimeRecorderTd10Plugin
         internal ErrorResponse DeleteAllPunches()
         {
             PluginContext.Log.Info($"{nameof(Worker)}.{nameof(DeleteAllPunches)} :: started.");
-            var tuple = Locker(() => uploader.SendDirectRequest<Td10Request, Td10Response>(
+            var (response, error) = Locker(() => uploader.SendDirectRequest<Td10Request, Td10Response>(
                 new Td10Request(EnumTd10Command.DeleteAllPunches)));
-            var error = GetErrorResult(tuple.Item1?.Error, tuple.Item2);
+            error = GetErrorResult(response?.Error, error);
             if (error != null)
             {
                 PluginContext.Log.Error($"{nameof(Worker)}.{nameof(DeleteAllPunches)} :: " +
